@@ -180,7 +180,7 @@ internal sealed class AndroidVideoSurfaceControl : NativeControlHost
 
                 case MotionEventActions.PointerDown:
                     CancelLongPress();
-                    if (_dragging) { Up(_downX, _downY); _dragging = false; }   // release any drag before pinching
+                    if (_dragging) { Up(e.GetX(), e.GetY()); _dragging = false; }   // release any drag before pinching
                     _twoFinger = true;                                         // full stop for 1-finger actions
                     return true;
 
