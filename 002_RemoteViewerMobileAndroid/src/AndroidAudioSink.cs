@@ -91,7 +91,8 @@ internal sealed class AndroidAudioSink : IAudioSink
     {
         if (_disposed || pcm is null || pcm.Length == 0) return;
         // Never block the WebRTC callback thread: under extreme backpressure, drop the oldest chunk.
-        if (!_queue.TryAdd(pcm)) { _queue.TryTake(out _); _queue.TryAdd(pcm); }
+        try { if (!_queue.TryAdd(pcm)) { _queue.TryTake(out _); _queue.TryAdd(pcm); } }
+        catch (InvalidOperationException) { }   // disposed meanwhile: adding is complete
     }
 
     public void Dispose()
@@ -99,7 +100,8 @@ internal sealed class AndroidAudioSink : IAudioSink
         if (_disposed) return;
         _disposed = true;
         try { _queue.CompleteAdding(); } catch { }
-        try { _track.Stop(); } catch { }
+        try { _track.Stop(); } catch { }      // also ends a write that is blocked on a full buffer
+        _pump.Join();                          // the pump leaves the track before it is released
         try { _track.Release(); } catch { }
         try { _track.Dispose(); } catch { }
     }

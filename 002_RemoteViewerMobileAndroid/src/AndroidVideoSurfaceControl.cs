@@ -98,8 +98,8 @@ internal sealed class AndroidVideoSurfaceControl : NativeControlHost
             if (videoAspect > viewAspect) { _lbScaleX = 1f; _lbScaleY = viewAspect / videoAspect; }
             else                          { _lbScaleX = videoAspect / viewAspect; _lbScaleY = 1f; }
         }
-        var maxPanX = (_zoom - 1f) * vw / 2f;                                    // can pan exactly to the edge
-        var maxPanY = (_zoom - 1f) * vh / 2f;
+        var maxPanX = Math.Max(0f, (_zoom * _lbScaleX - 1f) * vw / 2f);         // can pan exactly to the edge
+        var maxPanY = Math.Max(0f, (_zoom * _lbScaleY - 1f) * vh / 2f);
         _panX = Math.Clamp(_panX, -maxPanX, maxPanX);
         _panY = Math.Clamp(_panY, -maxPanY, maxPanY);
         _matrix.Reset();

@@ -174,7 +174,7 @@ public class RTCPeerConnection : IDisposable
                 int n = Math.Min(maxPayload, sample.Length - off);
                 Send(FrameKind.Rtp, w =>
                 {
-                    w.Write((byte)media); w.Write((byte)index); w.Write(track.SeqNum++); w.Write(track.Timestamp);
+                    w.Write((byte)media); w.Write((byte)index); w.Write(track.Ssrc); w.Write(track.SeqNum++); w.Write(track.Timestamp);
                     w.Write(off + n >= sample.Length); w.Write(sample, off, n);
                 });
             }
@@ -294,7 +294,7 @@ public class RTCPeerConnection : IDisposable
         {
             var media = (SDPMediaTypesEnum)r.ReadByte();
             int index = r.ReadByte();
-            var pkt = new RTPPacket { Header = new() { SequenceNumber = r.ReadUInt16(), Timestamp = r.ReadUInt32(), MarkerBit = r.ReadByte() } };
+            var pkt = new RTPPacket { Header = new() { SyncSource = r.ReadUInt32(), SequenceNumber = r.ReadUInt16(), Timestamp = r.ReadUInt32(), MarkerBit = r.ReadByte() } };
             pkt.Payload = Rest();
             OnRtpPacketReceived?.Invoke(_remoteEP, media, pkt);
             if (media == SDPMediaTypesEnum.video) GotVideo(index, pkt);

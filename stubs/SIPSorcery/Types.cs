@@ -121,6 +121,7 @@ public class VideoStream
 
 public class RTPHeader
 {
+    public uint SyncSource { get; set; }
     public ushort SequenceNumber { get; set; }
     public uint Timestamp { get; set; }
     public int MarkerBit { get; set; }

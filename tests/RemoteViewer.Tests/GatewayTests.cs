@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Json;
+using System.Reflection;
 using System.Text.Json;
 using RemoteViewer.Client.Services.WebRtc;
 using RemoteViewer.Gateway;
@@ -84,15 +85,24 @@ public class GatewayTests
     [Fact]
     public async Task HostDrop_ViewerReconnectsToFreshSession()
     {
-        await using var gw = await StartAsync();
-        await using var v = await Viewer.JoinAsync(gw);
-        await Until(() => v.V.Frames > 0, "first frames");
-        var restarted = 0L;
-        v.V.ReconnectStarting += () => Interlocked.Exchange(ref restarted, v.V.Frames);
-        gw.DropHosts();
-        await Until(() => Interlocked.Read(ref restarted) > 0, "a rebuilt session");
-        Assert.True(v.Reconnects >= 1);
-        await Until(() => v.Opened == 2 && v.V.Frames > Interlocked.Read(ref restarted) + 5, "frames from the fresh session");
+        // Pictures show until the drop; the fresh session shows none, so keyframes must be chased again.
+        var showing = true;
+        MobileViewerPlatform.VideoDecoderFactory = () => new MobileTests.TinyDecoder(() => showing);
+        try
+        {
+            await using var gw = await StartAsync();
+            await using var v = await Viewer.JoinAsync(gw);
+            await Until(() => v.V.DecodedFrames > 0, "first pictures");
+            long restarted = 0, plis = 0;
+            v.V.ReconnectStarting += () => { Interlocked.Exchange(ref plis, v.V.KeyframeRequests); Interlocked.Exchange(ref restarted, v.V.Frames); };
+            showing = false;
+            gw.DropHosts();
+            await Until(() => Interlocked.Read(ref restarted) > 0, "a rebuilt session");
+            Assert.True(v.Reconnects >= 1);
+            await Until(() => v.Opened == 2 && v.V.Frames > Interlocked.Read(ref restarted) + 5, "frames from the fresh session");
+            await Until(() => v.V.KeyframeRequests >= Interlocked.Read(ref plis) + 3, "keyframes chased in the fresh session", 6);
+        }
+        finally { MobileViewerPlatform.VideoDecoderFactory = null; }
     }
 
     [Fact]
@@ -143,6 +153,12 @@ public class GatewayTests
         string? clip = null;
         v.V.ClipboardReceived += t => clip = t;
         await Until(() => v.Opened == 1, "control channel");
+        // Streams start their numbering at random; put the camera's just ahead of the screen's.
+        const BindingFlags Own = BindingFlags.Instance | BindingFlags.NonPublic;
+        var host = ((System.Collections.IDictionary)typeof(GatewayServer).GetField("_sessions", Own)!.GetValue(gw)!).Keys.Cast<object>().Single();
+        var tracks = ((RTCPeerConnection)host.GetType().GetField("_pc", Own)!.GetValue(host)!).VideoStreamList;
+        var seq = typeof(MediaStreamTrack).GetField("SeqNum", Own)!;
+        seq.SetValue(tracks[1].LocalTrack, (ushort)((ushort)seq.GetValue(tracks[0].LocalTrack)! + 1000));
         v.V.RequestCamera(true, 5);
         v.V.RequestCamera(true, 0);
         v.V.SendClipboardToHost("복사한 글");
@@ -150,6 +166,7 @@ public class GatewayTests
         v.V.SendInput(new { type = "key", key = "Enter" });
         await Until(() => v.V.CameraFrames > 3 && clip == "복사한 글" && v.Saw("camera error: 카메라 5번이 없습니다")
             && v.Saw("feature 'control' -> ALLOW") && v.HostSaw("input applied"), "camera frames and clipboard");
+        Assert.Equal(0, v.V.LossEvents); // the camera's packets are numbered apart from the screen's
         await Until(() => v.Saw("session ended by host (entitlement cap)") && v.Run.IsCompleted, "the cap", 8);
     }
 

@@ -165,14 +165,14 @@ public sealed class MobileTests : IDisposable
         }
     }
 
-    // Stands in for the platform's H264 decoder: every received frame becomes a 2x2 picture.
-    private sealed class TinyDecoder : IVideoDecoder
+    // Stands in for the platform's H264 decoder: every received frame becomes a 2x2 picture while showing.
+    internal sealed class TinyDecoder(Func<bool>? showing = null) : IVideoDecoder
     {
         public int Width => 2;
         public int Height => 2;
         public string DecoderName => "test";
         public bool CorruptionSuspected => false;
-        public byte[] Decode(byte[] annexB) => new byte[16];
+        public byte[] Decode(byte[] annexB) => showing?.Invoke() == false ? [] : new byte[16];
         public void Dispose() { }
     }
 }

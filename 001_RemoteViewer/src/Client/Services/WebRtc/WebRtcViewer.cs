@@ -296,6 +296,9 @@ public sealed class WebRtcViewer : IAsyncDisposable
     private void OnRtpPacket(System.Net.IPEndPoint ep, SDPMediaTypesEnum media, RTPPacket pkt)
     {
         if (media != SDPMediaTypesEnum.video) return;
+        // Only the screen stream is tracked; the camera's packets carry their own SSRC and numbering.
+        var screenSsrc = _session.PeerConnection.VideoRemoteTrack?.Ssrc ?? 0;
+        if (screenSsrc != 0 && pkt.Header.SyncSource != screenSsrc) return;
         ushort seq = pkt.Header.SequenceNumber;
         if (_haveSeq)
         {
@@ -307,7 +310,7 @@ public sealed class WebRtcViewer : IAsyncDisposable
             {
                 int dropped = gap - 1;
                 Interlocked.Increment(ref _lossEvents);
-                _winLost += dropped; _winExpected += dropped;
+                _winLost += dropped; _winExpected += dropped + 1; // the packet that arrived counts too
                 // Keyframes cost bandwidth, so once the last window showed 3% loss or more,
                 // further gaps stop asking for an IDR and leave recovery to the host's rate
                 // adaptation.
@@ -429,8 +432,8 @@ public sealed class WebRtcViewer : IAsyncDisposable
             var attemptCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
             _attemptCts = attemptCts;
             var attemptToken = attemptCts.Token;
-            _ = ChaseFirstFrameAsync(attemptToken); // re-ask for a keyframe while no picture shows
-            _ = StallWatchAsync(attemptToken);      // reconnect when decode freezes mid-session
+            _ = ChaseFirstFrameAsync(framesAtStart, attemptToken); // re-ask for a keyframe while no picture shows
+            _ = StallWatchAsync(framesAtStart, attemptToken);      // reconnect when decode freezes mid-session
             try
             {
                 await _session.ConnectAsync(attemptToken);
@@ -542,7 +545,7 @@ public sealed class WebRtcViewer : IAsyncDisposable
     // Stall tolerance (seconds without a new decoded frame) before acting on a frozen picture.
     private const int StallReconnectAfterSec = 3;
 
-    private async Task StallWatchAsync(CancellationToken ct)
+    private async Task StallWatchAsync(long framesAtStart, CancellationToken ct)
     {
         try
         {
@@ -554,7 +557,7 @@ public sealed class WebRtcViewer : IAsyncDisposable
             {
                 await Task.Delay(1000, ct);
                 long now = DecodedFrames;
-                if (now > 0) everShowed = true;
+                if (now > framesAtStart) everShowed = true;
                 // Any progress resets both the counter and the keyframe attempt, so each freeze
                 // gets its own keyframe try before a reconnect.
                 if (now != last) { last = now; stalledSec = 0; triedKeyframe = false; continue; }
@@ -603,21 +606,21 @@ public sealed class WebRtcViewer : IAsyncDisposable
     // never opened, we tear down and re-ask the gateway.
     private volatile bool _controlOpened;
 
-    private async Task ChaseFirstFrameAsync(CancellationToken ct)
+    private async Task ChaseFirstFrameAsync(long framesAtStart, CancellationToken ct)
     {
         try
         {
             await Task.Delay(1500, ct);
             // This runs up to 12 bypassed keyframe requests one second apart, about 13.5 seconds
-            // in total, and stops as soon as any frame decodes.
-            for (int i = 0; i < 12 && DecodedFrames == 0 && !ct.IsCancellationRequested; i++)
+            // in total, and stops as soon as this session decodes a frame.
+            for (int i = 0; i < 12 && DecodedFrames == framesAtStart && !ct.IsCancellationRequested; i++)
             {
                 RequestKeyframe("no picture yet", bypassRateLimit: true);
                 await Task.Delay(1000, ct);
             }
             // An open control channel means the host admitted us, so a missing picture there is
             // left to the stall watch instead of reconnecting.
-            if (DecodedFrames == 0 && !_controlOpened && _reconnect != null && !ct.IsCancellationRequested)
+            if (DecodedFrames == framesAtStart && !_controlOpened && _reconnect != null && !ct.IsCancellationRequested)
             {
                 Log?.Invoke("[viewer] host not answering (empty room) — reconnecting");
                 TriggerReconnect();
