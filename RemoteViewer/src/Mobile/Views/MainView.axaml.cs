@@ -1,16 +1,5 @@
-#pragma warning disable CS0105
-using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.Primitives;
-
-using Avalonia.Input;
-using Avalonia.Layout;
-using Avalonia.Markup.Xaml;
-using Avalonia.Media;
-using Avalonia.Media.Imaging;
-using Avalonia.Styling;
 using RemoteViewer.Client.Services.WebRtc;
-using RemoteViewer.Mobile.ViewModels;
 
 namespace RemoteViewer.Mobile.Views;
 
