@@ -777,8 +777,8 @@ public sealed class WebRtcViewer : IAsyncDisposable
                 switch (t)
                 {
                     case "res":
-                        Log?.Invoke("[viewer] feature '" + doc.RootElement.GetProperty("name").GetString()
-                            + "' -> " + (doc.RootElement.GetProperty("allow").GetBoolean() ? "ALLOW" : "DENY"));
+                        Log?.Invoke("[viewer] feature '" + root.GetProperty("name").GetString()
+                            + "' -> " + (root.GetProperty("allow").GetBoolean() ? "ALLOW" : "DENY"));
                         break;
                     case "expired": Log?.Invoke("[viewer] session ended by host (entitlement cap)"); break;
                     case "modes":
@@ -790,12 +790,11 @@ public sealed class WebRtcViewer : IAsyncDisposable
                         ModesOffered?.Invoke(new HostModes(cp, sp, mh, hn));
                         break;
                     case "oslogin":
-                        var root2 = root;
-                        if (root2.TryGetProperty("required", out var reqp) && reqp.ValueKind == JsonValueKind.True)
+                        if (root.TryGetProperty("required", out var reqp) && reqp.ValueKind == JsonValueKind.True)
                         {
-                            var host = root2.TryGetProperty("host", out var hp) ? hp.GetString() ?? "" : "";
+                            var host = root.TryGetProperty("host", out var hp) ? hp.GetString() ?? "" : "";
                             var sessions = new List<SessionOption>();
-                            if (root2.TryGetProperty("sessions", out var arr) && arr.ValueKind == JsonValueKind.Array)
+                            if (root.TryGetProperty("sessions", out var arr) && arr.ValueKind == JsonValueKind.Array)
                                 foreach (var e in arr.EnumerateArray())
                                 {
                                     var id = e.TryGetProperty("id", out var ii) ? ii.GetString() : null;
@@ -809,11 +808,11 @@ public sealed class WebRtcViewer : IAsyncDisposable
                         }
                         else
                         {
-                            var ok = root2.TryGetProperty("ok", out var okp) && okp.ValueKind == JsonValueKind.True;
-                            var detail = root2.TryGetProperty("detail", out var dt) ? dt.GetString() ?? "" : "";
+                            var ok = root.TryGetProperty("ok", out var okp) && okp.ValueKind == JsonValueKind.True;
+                            var detail = root.TryGetProperty("detail", out var dt) ? dt.GetString() ?? "" : "";
                             // A missing or non-integer "left" reports 0 attempts left.
-                            var left = root2.TryGetProperty("left", out var lf) && lf.TryGetInt32(out var ln) ? ln : 0;
-                            Log?.Invoke(ok ? $"[viewer] OS login accepted ({(root2.TryGetProperty("user", out var up) ? up.GetString() : "")})" : $"[viewer] OS login rejected ({detail}), {left} attempt(s) left");
+                            var left = root.TryGetProperty("left", out var lf) && lf.TryGetInt32(out var ln) ? ln : 0;
+                            Log?.Invoke(ok ? $"[viewer] OS login accepted ({(root.TryGetProperty("user", out var up) ? up.GetString() : "")})" : $"[viewer] OS login rejected ({detail}), {left} attempt(s) left");
                             OsLoginResult?.Invoke(ok, ok ? "" : detail, left);
                         }
                         break;
